@@ -111,11 +111,12 @@ internal sealed class Setup : Form
         var target = folder.Text; var desktopShortcut = desktop.Checked; var menuShortcut = startMenu.Checked; var loginShortcut = startup.Checked;
         busy = true; install.Enabled = cancel.Enabled = folder.Enabled = browse.Enabled = desktop.Enabled = startMenu.Enabled = startup.Enabled = false;
         progress.Value = 0; progress.Visible = true; status.Text = "프로그램 파일을 설치하고 있습니다…";
-        // Math.Max keeps the bar from moving backwards.
-        Action<int> fileProgress = value => progress.Value = Math.Max(progress.Value, value);
+        // Math.Max keeps the bar from moving backwards. Progress is created here so that its reports
+        // are posted to the UI thread, not run on the worker's thread-pool threads.
+        var fileProgress = new Progress<int>(value => progress.Value = Math.Max(progress.Value, value));
         try
         {
-            var installed = await Task.Run(() => InstallFiles(target, new Progress<int>(fileProgress)));
+            var installed = await Task.Run(() => InstallFiles(target, fileProgress));
             progress.Value = 90; status.Text = "바로가기를 등록하고 있습니다…";
             var startMenuFolder = ShortcutFolder(Environment.SpecialFolder.Programs);
             var productMenuFolder = string.IsNullOrEmpty(startMenuFolder) ? startMenuFolder : Path.Combine(startMenuFolder, "Bellavan Solution");

@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 // Setup and its members are internal and private, so they are reached by reflection and run unchanged.
@@ -50,6 +52,35 @@ public sealed class SetupTests : IDisposable
         Assert.Equal(folder, Install(folder + Path.DirectorySeparatorChar));
         foreach (var file in new[] { "MessageHub.exe", "MessageHub-Chat.ico", ".messagehub-install", Path.Combine("Updater", "MessageHubUpdate.exe") })
             Assert.True(File.Exists(Path.Combine(folder, file)), file);
+    }
+
+    // The install button runs on the window's own thread, as a user starts it. WinForms' cross-thread
+    // check turns a progress update from a worker thread into an error; the message box is closed.
+    [Fact]
+    public void InstallButtonFillsFolderAndUpdatesProgressOnWindowThread()
+    {
+        var folder = Path.Combine(root, "MessageHub");
+        var thread = new Thread(() =>
+        {
+            Control.CheckForIllegalCrossThreadCalls = true;
+            using var form = (Form)Activator.CreateInstance(Setup, nonPublic: true)!;
+            T Field<T>(string name) => (T)Setup.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
+            Field<TextBox>("folder").Text = folder;
+            foreach (var box in new[] { "desktop", "startMenu", "startup" }) Field<CheckBox>(box).Checked = false;
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (_, _) =>
+            {
+                foreach (var open in Application.OpenForms.Cast<Form>().Where(open => open != form).ToArray()) open.Close();
+                if (!Field<bool>("busy")) { timer.Stop(); form.Close(); }
+            };
+            form.Shown += (_, _) => { timer.Start(); Field<Button>("install").PerformClick(); };
+            Application.Run(form);
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        Control.CheckForIllegalCrossThreadCalls = false;
+        Assert.True(File.Exists(Path.Combine(folder, ".messagehub-install")));
     }
 
     [Fact]
