@@ -266,7 +266,7 @@ internal sealed class Setup : Form
         dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")!)!;
         try
         {
-            var legacyShortcutRemoved = false;
+            var legacyShortcutUpdated = false;
             foreach (var name in ShortcutNames)
             {
                 var shortcutPath = Path.Combine(directory, name);
@@ -281,7 +281,7 @@ internal sealed class Setup : Form
                     if (enabled && (string.Equals(targetName, AppFile, StringComparison.OrdinalIgnoreCase) || string.Equals(targetName, "EasyHub.exe", StringComparison.OrdinalIgnoreCase)))
                     {
                         SaveShortcut(legacy, destination, executable, shortcutPath);
-                        legacyShortcutRemoved = true;
+                        legacyShortcutUpdated = true;
                     }
                     else if (!enabled && string.Equals(targetPath, executable, StringComparison.OrdinalIgnoreCase))
                     {
@@ -292,7 +292,7 @@ internal sealed class Setup : Form
                 finally { Marshal.FinalReleaseComObject(legacy); }
             }
 
-            if (enabled && !legacyShortcutRemoved)
+            if (enabled && !legacyShortcutUpdated)
             {
                 var shortcutPath = Path.Combine(directory, ShortcutNames[0]);
                 // An unrelated shortcut with the same name is never overwritten.
