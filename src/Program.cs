@@ -165,7 +165,7 @@ internal sealed class Setup : Form
         var existingInstall = exists && File.Exists(Path.Combine(destination, Marker));
         // A non-empty folder without the marker is refused because the whole folder is renamed
         // away and deleted during the swap.
-        if (exists && !existingInstall && directory.EnumerateFileSystemInfos().GetEnumerator().MoveNext()) throw new InvalidOperationException("이 폴더에는 다른 파일이 있습니다. 새 폴더를 선택해 주세요.");
+        if (exists && !existingInstall && directory.EnumerateFileSystemInfos().Any()) throw new InvalidOperationException("이 폴더에는 다른 파일이 있습니다. 새 폴더를 선택해 주세요.");
 
         var id = Guid.NewGuid().ToString("N");
         // Staging and backup sit in the same parent as the destination, so both moves are renames
