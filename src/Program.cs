@@ -271,7 +271,7 @@ internal sealed class Setup : Form
             {
                 var shortcutPath = Path.Combine(directory, name);
                 if (!File.Exists(shortcutPath)) continue;
-                dynamic? legacy = shell.CreateShortcut(shortcutPath);
+                dynamic legacy = shell.CreateShortcut(shortcutPath);
                 try
                 {
                     var targetPath = (string)legacy.TargetPath;
